@@ -67,9 +67,9 @@ namespace TordaVex
 		private string talvevexPath;
 		public Form1()
 		{
-			// The trailing backslash is trimmed so GetParent goes one level up. For example,
-			// "...\TALVEVEX\Program\" gives "...\TALVEVEX".
-			DirectoryInfo parPath= Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\'));
+			// The trailing backslash (a '/' under Mono) is trimmed so GetParent goes one level up.
+			// For example, "...\TALVEVEX\Program\" gives "...\TALVEVEX".
+			DirectoryInfo parPath= Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\','/'));
 			talvevexPath=parPath.FullName;
 			if(!File.Exists(talvevexPath+@"\System\Talvevex.xml"))
 			{
@@ -505,7 +505,7 @@ namespace TordaVex
 			if (it.Name =="群组") item.ForeColor= Color.Blue;				
 			item.ToolTipText= it.GetAttribute("备注");					
 			item.Text = label;				
-			string st= talvevexPath + @"\Support\" + it.GetAttribute("小图标");
+			string st= Path.Combine(talvevexPath,"Support",it.GetAttribute("小图标"));
 			if (File.Exists(st)) 
 				item.Image = Image.FromFile(st) ;
 			else
