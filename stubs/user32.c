@@ -21,6 +21,7 @@ static FILE *host(void)
 
 int ReleaseCapture(void) { return 1; }
 
+/* lParam is a COPYDATASTRUCT only for WM_COPYDATA, an int otherwise. */
 long SendMessage(unsigned int hwnd, int msg, int wParam, void *lParam)
 {
 	FILE *f = host();
@@ -56,10 +57,6 @@ int EnumWindows(int (*proc)(int, int), int lParam)
 
 int GetWindowText(int hwnd, char *text, int max)
 {
-	text[0] = 0;
-	if (hwnd == ACAD_HWND && max > 0) {
-		strncpy(text, ACAD_TITLE, max - 1);
-		text[max - 1] = 0;
-	}
+	snprintf(text, max, "%s", hwnd == ACAD_HWND ? ACAD_TITLE : "");
 	return strlen(text);
 }
