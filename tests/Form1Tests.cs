@@ -28,7 +28,7 @@ namespace TordaVex.Tests
 		static readonly string HostFile=Path.Combine(Path.GetTempPath(),"acad-standin.txt");
 		Form1 form;
 
-		Form1 Open(bool acad)
+		void Open(bool acad)
 		{
 			Directory.CreateDirectory(Path.Combine(Root,"System"));
 			Directory.CreateDirectory(Path.Combine(Root,"Support"));
@@ -42,7 +42,6 @@ namespace TordaVex.Tests
 			form.Location=new Point(200,200);
 			form.Show();
 			Pump();
-			return form;
 		}
 
 		public void Dispose()
