@@ -482,7 +482,7 @@ namespace TordaVex
 			_grpbut.Text= grp.GetAttribute("标签");
 			_tool.Items.Add(_grpbut);
 
-			foreach (XmlElement node in grp.ChildNodes)
+			foreach (XmlElement node in grp.SelectNodes("*"))
 			{
 				// Items with 可见="否" or with no label get no button.
 				if (node.GetAttribute("可见")!="否"&&node.GetAttribute("标签")!="")
@@ -573,14 +573,14 @@ namespace TordaVex
 		}
 
 
-		private int GetDeep(XmlElement node) //从0开始
+		private int GetDeep(XmlNode node) //从0开始
 		{
 			int deep=0;
 			while(true)
 			{
-				node=node.PreviousSibling as XmlElement;
+				node=node.PreviousSibling;
 				if (node==null) break;
-				deep++;
+				if (node is XmlElement) deep++;	//a comment is no item
 			}
 
 			return deep;
