@@ -492,8 +492,19 @@ namespace TordaVex
 			}
 			_grpbut.Click+=new EventHandler(groupButton_Click);
 
+			// The column's old toolbar is disposed with its header font and item images, so no
+			// handle is left behind and no icon file stays locked.
+			ToolStrip _old=pan.Controls.Count>0?(ToolStrip)pan.Controls[0]:null;
 			pan.Controls.Clear();
 			pan.Controls.Add(_tool);
+			if (_old!=null)
+			{
+				List<IDisposable> _res=new List<IDisposable>();
+				_res.Add(_old.Items[0].Font);
+				foreach (ToolStripItem _it in _old.Items) if (_it.Image!=null) _res.Add(_it.Image);
+				_old.Dispose();
+				foreach (IDisposable _r in _res) _r.Dispose();
+			}
 		}
         //生成菜单按钮
 		public ToolStripItem MkItem(XmlElement it)
