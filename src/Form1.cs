@@ -407,6 +407,12 @@ namespace TordaVex
 
 		private void Form1_Load(object sender, System.EventArgs e)
 		{
+			// Neither folder holds the menu file: the warning has been shown, so the toolbar closes.
+			if(!File.Exists(talvevexPath+@"\System\Talvevex.xml"))
+			{
+				Close();
+				return;
+			}
 			XmlDocument doc=new XmlDocument();
             doc.Load(talvevexPath + @"\System\Talvevex.xml");
 			XmlElement _rootnode=doc.DocumentElement;
