@@ -572,8 +572,8 @@ namespace TordaVex
 			}
 
 			//查找并关闭定时器
-			CSharpAPIsDemo.WindowInfo acab=CSharpAPIsDemo.GetTopAcadWindow();
-			if (acab.hWnd==0)
+			CSharpAPIsDemo.WindowInfo acad=CSharpAPIsDemo.GetTopAcadWindow();
+			if (acad.hWnd==0)
 			{     
 				timer1.Stop();
                 MessageBox.Show("没有找到运行行中的AutoCAD！拜拜啦！","拜拜", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -584,9 +584,9 @@ namespace TordaVex
 			// Applies the leave behaviour before the command is sent.
 			GetCur(false);
 
-            SetForegroundWindow(new IntPtr(acab.hWnd));
+            SetForegroundWindow(new IntPtr(acad.hWnd));
 			string cmd="(talvevex_run '("+GetId(node)+"))\n";
-			SendCmdToAcad(acab.hWnd,cmd);
+			SendCmdToAcad(acad.hWnd,cmd);
 		}
 
 
