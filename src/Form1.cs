@@ -62,7 +62,7 @@ namespace TordaVex
 		private enum HideMod {Auto,Edge,None};
 		private Size size;
 		private HideMod hideMod;
-		private bool _Fous=false;
+		private bool _Focus=false;
 
 		private string talvevexPath;
 		public Form1()
@@ -314,9 +314,9 @@ namespace TordaVex
 			bool _on=CurIsOn();
 			// Polled every 20 ms. GetCur runs only when the cursor crosses the form bounds, so
 			// each enter or leave is handled once.
-			if (_on!=_Fous) 
+			if (_on!=_Focus) 
 			{
-				_Fous=_on;
+				_Focus=_on;
 				GetCur(_on);
 			}
 		}
