@@ -590,17 +590,17 @@ namespace TordaVex
 		}
 
 
-		private int GetDeep(XmlNode node) //从0开始
+		private int GetIndex(XmlNode node) //从0开始
 		{
-			int deep=0;
+			int index=0;
 			while(true)
 			{
 				node=node.PreviousSibling;
 				if (node==null) break;
-				if (node is XmlElement) deep++;	//a comment is no item
+				if (node is XmlElement) index++;	//a comment is no item
 			}
 
-			return deep;
+			return index;
 		}
 
 		private string GetId(XmlElement node) //获取路径数组
@@ -611,7 +611,7 @@ namespace TordaVex
 
 				// Indices are collected from the item upward, so the innermost index comes first.
 				// For example, the third child of the second group under 数据 gives "2 1".
-				Id+=" "+GetDeep(node).ToString();
+				Id+=" "+GetIndex(node).ToString();
 				node=node.ParentNode as XmlElement;
 			}
 			return Id.Trim();
