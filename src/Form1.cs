@@ -340,7 +340,7 @@ namespace TordaVex
 		}
 
 		//控制显示隐藏方式
-		private Form1.HideMod FrmHideMod
+		private HideMod FrmHideMod
 		{
 			get
 			{
@@ -415,8 +415,7 @@ namespace TordaVex
 			}
 			XmlDocument doc=new XmlDocument();
             doc.Load(talvevexPath + @"\System\Talvevex.xml");
-			XmlElement _rootnode=doc.DocumentElement;
-			XmlElement rootnode=(XmlElement)_rootnode.SelectSingleNode("数据");
+			XmlElement rootnode=(XmlElement)doc.DocumentElement.SelectSingleNode("数据");
 			FindXmlFsxmGrp(rootnode);
 
 			Text=FrmLabel.Text=fsxmGrp.GetAttribute("标签")+FrmLabel.Text; //用于自动启动！
